@@ -136,6 +136,12 @@ namespace NetService
             ExecuteDbCommand(commandText, new SQLiteParameter("@client", client), new SQLiteParameter("@pid", pid));
         }
 
+        public void DB_Cleanup(int saveDays)
+        {
+            string commandText = "DELETE FROM LICENSE WHERE END < DATETIME('now', '-' || @days || ' days');";
+            ExecuteDbCommand(commandText, new SQLiteParameter("@days", saveDays));
+        }
+
         private void ExecuteDbCommand(string commandText, params SQLiteParameter[] parameters)
         {
             using (var conn = new SQLiteConnection("Data Source=" + _pathDB + ";Version=3;"))
@@ -168,6 +174,7 @@ namespace NetService
 
         public void updatePids()
         {
+            _pids.Clear();
             using (var conn = new SQLiteConnection("Data Source=" + _pathDB + ";Version=3;"))
             {
                 try
