@@ -6,7 +6,6 @@
  */
 #include <pthread.h>
 #include <stdlib.h>
-#include <string.h>
 #include <sys/stat.h>
 
 struct run
@@ -20,10 +19,10 @@ static struct run *runs;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t changed = PTHREAD_COND_INITIALIZER;
 
-/* The caller frees the returned string. */
-char *netspeed_version(void)
+/* The string is the library's own: the caller must not free it. */
+const char *netspeed_version(void)
 {
-    return strdup("netspeed stand-in 1.0");
+    return "netspeed stand-in 1.0";
 }
 
 int netspeed_startup(unsigned int runtimeid, const char *home_dir, const char *config_str, const char *key)

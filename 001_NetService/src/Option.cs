@@ -20,8 +20,8 @@ public class Option
         dynamic jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(filePath));
         if (jsonObj != null)
         {
-            _info.LoadJson(jsonObj.info);
-            _db.LoadJson(jsonObj.db);
+            if (jsonObj.info != null) _info.LoadJson(jsonObj.info);
+            if (jsonObj.db != null) _db.LoadJson(jsonObj.db);
         }
     }
 

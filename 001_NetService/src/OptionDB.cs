@@ -26,7 +26,7 @@ public class OptionDB
     public bool LoadJson(JObject json)
     {
         if (json == null) throw new ArgumentNullException(nameof(json));
-        _saveDays = json.Value<int>("retentionDays");
+        SaveDays = (int)(json["retentionDays"] ?? 100);
         return true;
     }
 

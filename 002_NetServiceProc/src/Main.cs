@@ -28,7 +28,7 @@ namespace NetServiceProc
     internal class Program
     {
         [DllImport("netspeed.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern string netspeed_version();
+        private static extern IntPtr netspeed_version();
 
         [DllImport("netspeed.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int netspeed_startup(uint runtimeid,
@@ -82,7 +82,7 @@ namespace NetServiceProc
                                 if(receivedData != null)
                                 {
                                     Console.WriteLine("Received config");
-                                    Console.WriteLine("Start netspeed: " + netspeed_version() +" Runtime id:" + currentRuntimeID);
+                                    Console.WriteLine("Start netspeed: " + Marshal.PtrToStringAnsi(netspeed_version()) +" Runtime id:" + currentRuntimeID);
                                     Task<int> task = Task.Run(() =>
                                     {
                                         return StartNetspeedDll(currentRuntimeID, receivedData.configDir, receivedData.netspeedConfig, receivedData.key);
