@@ -2,7 +2,7 @@
  * Stand-in for the native netspeed runtime (netspeed.dll), which cannot be had here.
  * It opens no tunnel adapter or proxy: netspeed_startup checks its arguments, then runs
  * until netspeed_shutdown is called with the same runtime id, as the real runtime does.
- * Built by 002_NetServiceProc/NetServiceProc.csproj into libnetspeed.so when not on Windows.
+ * Built by NetServiceProc/NetServiceProc.csproj into libnetspeed.so when not on Windows.
  */
 #include <pthread.h>
 #include <stdlib.h>
